@@ -21,6 +21,14 @@ namespace CellTool.Controls
         public AnalyzePage()
         {
             InitializeComponent();
+            var inv = System.Globalization.CultureInfo.InvariantCulture;
+            AmpBox.Text = Engine.Analysis.DefAmplitude.ToString(inv);
+            AthrBox.Text = Engine.Analysis.DefAnchorThreshold.ToString(inv);
+            WsecBox.Text = Engine.Analysis.DefWindowSeconds.ToString(inv);
+            ArunBox.Text = Engine.Analysis.DefAnchorRun.ToString(inv);
+            JitterBox.Text = Engine.Analysis.DefPeakJitter.ToString(inv);
+            PadBox.Text = Engine.Analysis.DefPadRows.ToString(inv);
+            PadAfterBox.Text = Engine.Analysis.DefPadAfterRows.ToString(inv);
         }
 
         private void SrcBrowse_Click(object sender, RoutedEventArgs e)

@@ -200,10 +200,10 @@ internal sealed partial class TableInteraction
 
         if ((modifiers & ModifierKeys.Control) != 0)
         {
-            // If any cell of the column is selected, the click removes all of that column's cells;
-            // otherwise it adds one cell per row.
-            bool allSelected = _grid.SelectedCells.Any(
-                c => c.IsValid && c.Column == column);
+            // If every row's cell of the column is selected, the click removes all of that column's
+            // cells; otherwise it adds the cells of the column that are not selected yet.
+            bool allSelected = _grid.Items.Cast<object>().All(
+                row => _grid.SelectedCells.Contains(new DataGridCellInfo(row, column)));
             _applyingSelection = true;
             try
             {
@@ -216,7 +216,10 @@ internal sealed partial class TableInteraction
                 }
                 else
                     foreach (var row in _grid.Items)
-                        _grid.SelectedCells.Add(new DataGridCellInfo(row, column));
+                    {
+                        var info = new DataGridCellInfo(row, column);
+                        if (!_grid.SelectedCells.Contains(info)) _grid.SelectedCells.Add(info);
+                    }
             }
             finally { _applyingSelection = false; }
             // After a removal, the current cell moves to the last remaining selected column. If

@@ -35,10 +35,10 @@ namespace CellTool.Engine
         {
             if (double.IsNaN(ns)) return "NaN";
             // Fixed 10 decimals then trimmed, so 1.25 gives "1.2500000000" and then "1.25", and
-            // 3.0 gives "3". A tiny negative such as -1e-11 becomes "-0.0000000000", trims to "-",
+            // 3.0 gives "3". A tiny negative such as -1e-11 becomes "-0.0000000000", trims to "-0",
             // and is mapped to "0" on the next line.
             var s = ns.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
-            return s.Length == 0 || s == "-" ? "0" : s;
+            return s.Length == 0 || s == "-0" ? "0" : s;
         }
 
         // ================= 多份拼接核心 =================
@@ -237,7 +237,7 @@ namespace CellTool.Engine
             meta.Append("# TroughRow,").Append(minInd + 1).Append('\n');
             meta.Append("# TroughVoltage_V,").Append(Fmt(minVal)).Append('\n');
             meta.Append("# TroughTimeRel_s,").Append(Fmt(timeAt(minInd) - testStart)).Append('\n');
-            meta.Append("# TroughTime_s,").Append(Fmt(timeAt(minInd) - testStart)).Append('\n');
+            meta.Append("# TroughTime_s,").Append(Fmt(timeAt(minInd))).Append('\n');
             meta.Append("# EndVoltage_V,").Append(Fmt(finalV)).Append('\n');
             meta.Append("# PadRows,").Append(padBefore).Append('\n');
             meta.Append("# MaxTemp_C,").Append(maxTempFound ? Fmt(maxTemp) : "N/A").Append('\n');

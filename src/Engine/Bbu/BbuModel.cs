@@ -176,8 +176,8 @@ public static class BbuModel
                 }
                 // Sample rows are offset from the first detail row of each step, e.g. 8 s at 10
                 // rows/s gives rs+81.
-                int sampleA = rs + (int)(use.Pulse1Sec * scale) + 1;
-                int sampleB = re + (int)(use.Pulse2Sec * scale) + 1;
+                int sampleA = rs + (int)Math.Round(use.Pulse1Sec * scale) + 1;
+                int sampleB = re + (int)Math.Round(use.Pulse2Sec * scale) + 1;
 
                 double v1 = Cell(dt, sampleA, dtVolt, rows), i1 = Math.Abs(Cell(dt, sampleA, dtCur, rows));
                 double v2 = Cell(dt, sampleB, dtVolt, rows), i2 = Math.Abs(Cell(dt, sampleB, dtCur, rows));

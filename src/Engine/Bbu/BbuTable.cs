@@ -38,7 +38,7 @@ public static class BbuTable
         head.Add("通道号"); fmt.Add("");
         head.Add("放电类型"); fmt.Add("");
         head.Add("波谷电压(V)"); fmt.Add("0.000");
-        string[] cm = { "放电时间(min)", "放电容量(mAh)", "放电能量(Wh)", "最高温度(℃)" };
+        string[] cm = { "放电时间(min)", "放电容量(mAh)", "放电能量(mWh)", "最高温度(℃)" };
         for (int k = 0; k < cm.Length; k++)
             for (int c = 0; c < mc; c++) { head.Add("第" + Ord(c + 1) + "次" + cm[k]); fmt.Add("0.00"); }
         // 脉冲的秒数跟着这次的口径走，不写死「8s/3s」。

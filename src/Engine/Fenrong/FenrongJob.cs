@@ -113,6 +113,7 @@ public static class FenrongJob
             if (rows.Count == 0) continue;
             // Ordinal compare keeps the channel order the same on every culture.
             rows.Sort((a, b) => string.CompareOrdinal(a.Channel, b.Channel));
+            live?.Invoke("  已保存 " + V19Report.Save(rows, OutputPathFor(dir)));
             result.AllRows.AddRange(rows);
             result.Folders++;
         }

@@ -371,9 +371,7 @@ public sealed class Model
             s.Cycle = (int)step.Num(r, cCycle);
             s.StepNo = step.Num(r, cStep);
             s.Type = step.Str(r, cType);
-            // This layout reads the duration with Num, so the value is taken as is, without the
-            // day-to-second conversion that Sec applies.
-            s.DurSec = step.Num(r, cDur);
+            s.DurSec = step.Sec(r, cDur);
             s.CapMah = cCap >= 0 ? step.Num(r, cCap) : double.NaN;
             s.EnergyMah = cEnergy >= 0 ? step.Num(r, cEnergy) : double.NaN;
             s.TempC = cTemp >= 0 ? step.Num(r, cTemp) : double.NaN;

@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace CellTool;
+
+public partial class App : Application
+{
+}
