@@ -49,6 +49,7 @@ public partial class MainWindow : Window
     private UpdateManifest? _availableUpdate;
     private string? _verifiedInstallerPath;
     private bool _updateInstallStarted;
+    private bool _updateDownloading;
 
     private DispatcherTimer? _saveTimer;
     private bool _sideCollapsed;
@@ -243,9 +244,9 @@ public partial class MainWindow : Window
 
     private async Task CheckForUpdateAsync(bool manual)
     {
-        // Only one check runs at a time, and none starts once the installer launch has begun. The
-        // field is cleared in the finally block.
-        if (_updateCheckCts != null || _updateInstallStarted) return;
+        // Only one check runs at a time, and none starts while the installer downloads or once its
+        // launch has begun. The field is cleared in the finally block.
+        if (_updateCheckCts != null || _updateInstallStarted || _updateDownloading) return;
 
         // The 35-second timeout covers both the manifest fetch and the lookup for an already
         // downloaded installer.
@@ -357,6 +358,7 @@ public partial class MainWindow : Window
             return;
         }
 
+        _updateDownloading = true;
         UpdateDownloadBtn.IsEnabled = false;
         UpdateIgnoreBtn.IsEnabled = false;
         UpdateProgress.Visibility = Visibility.Visible;
@@ -398,6 +400,7 @@ public partial class MainWindow : Window
             UpdateDownloadBtn.IsEnabled = true;
             UpdateIgnoreBtn.IsEnabled = true;
         }
+        finally { _updateDownloading = false; }
     }
 
     private void UpdateIgnore_Click(object sender, RoutedEventArgs e)

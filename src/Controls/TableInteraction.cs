@@ -280,8 +280,21 @@ internal sealed partial class TableInteraction
 
         if (ctrl && key is Key.Home or Key.End)
         {
-            MoveTo(key == Key.Home ? 0 : _grid.Items.Count - 1,
-                   key == Key.Home ? 0 : VisibleColumns().Count - 1, false);
+            int row = key == Key.Home ? 0 : _grid.Items.Count - 1;
+            int column = key == Key.Home ? 0 : VisibleColumns().Count - 1;
+            // With Shift the corner extends the selection from the anchor; without it the corner
+            // becomes the only selected cell and the new anchor.
+            var (anchorItem, anchorRow, anchorColumn) = shift ? ResolveAnchor() : (null, -1, null);
+            if (anchorItem != null)
+                ApplyRectangle(anchorRow, ColumnPosition(anchorColumn!), row, column);
+            else
+            {
+                _preservedColumns = null;
+                _additiveSelection = false;
+                MoveTo(row, column, true);
+                _anchorItem = _grid.Items[row];
+                _anchorColumn = VisibleColumns()[column];
+            }
             e.Handled = true;
             return;
         }

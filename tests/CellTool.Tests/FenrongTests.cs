@@ -96,4 +96,12 @@ public class FenrongTests
         Assert.Equal("模板信息", model.Format);
         AssertRow(V19Report.Build(model, _ => { }));
     }
+
+    [Fact]
+    public void A_time_read_as_a_date_keeps_its_whole_days()
+    {
+        // 25:30:00 in a date-time cell is the serial 1.0625, which the reader gives as 1900-01-01 01:30.
+        var path = Workbook(Path.Combine(Folder(), "t.xlsx"), ("Detail", new[] { Row("相对时间"), Row(new DateTime(1900, 1, 1, 1, 30, 0)) }));
+        Assert.Equal(91800, Book.Read(path)[0].Sec(1, 0), 6);
+    }
 }

@@ -27,6 +27,7 @@ internal static class Make
                         null => Blank.Value,
                         string s => s,
                         TimeSpan t => t,
+                        DateTime d => d,
                         var v => Convert.ToDouble(v)
                     };
         }

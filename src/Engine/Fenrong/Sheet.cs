@@ -110,8 +110,9 @@ public sealed class Sheet
         // 数字：按天数序数换算
         if (v is double d) return d * 86400.0;
         if (v is TimeSpan ts) return ts.TotalSeconds;
-        // Only the time of day is kept, so a DateTime past 24 hours loses its whole days.
-        if (v is DateTime dt) return dt.TimeOfDay.TotalSeconds;
+        // Both readers turn serial 1 into 1900-01-01, so the serial counts days from 1899-12-31 and
+        // a time past 24 hours keeps its whole days.
+        if (v is DateTime dt) return (dt - new DateTime(1899, 12, 31)).TotalSeconds;
         var s = Convert.ToString(v, CultureInfo.InvariantCulture)!.Trim();
         if (s.Length == 0) return double.NaN;
         var parts = s.Split(':');
