@@ -48,14 +48,14 @@ public static class BbuModel
         // any of the three is absent, the file is treated as constant-current.
         int mc = dt.ColExact("工作模式"), tc = dt.Col("过程时间"), vc = dt.Col("总电压");
         if (mc < 0 || tc < 0 || vc < 0) return double.NaN;
-        int run = 0; bool inCc = false; double v = double.PositiveInfinity;
+        int run = 0; bool inConstPower = false; double v = double.PositiveInfinity;
         for (int r = 1; r < dt.RowCount; r++)
         {
             if (dt.Str(r, mc).IndexOf("恒功率", StringComparison.Ordinal) >= 0)
             {
                 // Run counts each separate stretch of constant-power rows. With segment 2, only
                 // the second stretch is searched.
-                if (!inCc) { inCc = true; run++; }
+                if (!inConstPower) { inConstPower = true; run++; }
                 if (run != segment) continue;
                 double t = dt.Sec(r, tc);
                 if (t >= 0 && t <= window)
@@ -64,7 +64,7 @@ public static class BbuModel
                     if (!double.IsNaN(u) && u < v) v = u;
                 }
             }
-            else inCc = false;
+            else inConstPower = false;
         }
         // If no voltage fell inside the window, the result is NaN, the same as a missing sheet,
         // and "自动" then picks the cycle preset.
@@ -118,8 +118,8 @@ public static class BbuModel
             if (lens[i] > 2) continue;
             if (row.CycleCount >= 3) break;
             int s = starts[i];
-            bool cc = modes[s].IndexOf("恒功率", StringComparison.Ordinal) >= 0;
-            if (row.Kind.Length == 0) row.Kind = cc ? "恒功率放电" : "恒流放电";
+            bool constPower = modes[s].IndexOf("恒功率", StringComparison.Ordinal) >= 0;
+            if (row.Kind.Length == 0) row.Kind = constPower ? "恒功率放电" : "恒流放电";
 
             double c = 0, e = 0; bool hasC = cap >= 0, hasE = eng >= 0;
             for (int k = 0; k < lens[i]; k++)
@@ -135,9 +135,9 @@ public static class BbuModel
             double dur = pd.Sec(s, time);
             row.Cycles.Add(new[]
             {
-                cc && !double.IsNaN(dur) ? dur / 60.0 : double.NaN,
+                constPower && !double.IsNaN(dur) ? dur / 60.0 : double.NaN,
                 hasC ? c : double.NaN, hasE ? e : double.NaN,
-                cc && temp >= 0 ? pd.Num(s, temp) : double.NaN
+                constPower && temp >= 0 ? pd.Num(s, temp) : double.NaN
             });
         }
 
@@ -168,11 +168,11 @@ public static class BbuModel
                 if (rs < 0 || re < 0) { log?.Invoke("    " + row.File + " 脉冲组取样行缺失，跳过"); continue; }
                 if (double.IsNaN(scale))
                 {
-                    double dur8 = rs + 2 < rows ? dtSec[rs + 2] - dtSec[rs + 1] : double.NaN;
+                    double rowGap = rs + 2 < rows ? dtSec[rs + 2] - dtSec[rs + 1] : double.NaN;
                     // Rows per second are taken from the gap between the second and third rows of
                     // the first group, e.g. a 0.1 s gap gives 10. The rate is computed once and
                     // reused for every group.
-                    scale = !clockMin && !double.IsNaN(dur8) && dur8 > 1e-6 ? 1.0 / dur8 : 10.0;   // 默认每秒十行
+                    scale = !clockMin && !double.IsNaN(rowGap) && rowGap > 1e-6 ? 1.0 / rowGap : 10.0;   // 默认每秒十行
                 }
                 // Sample rows are offset from the first detail row of each step, e.g. 8 s at 10
                 // rows/s gives rs+81.

@@ -15,7 +15,7 @@ public sealed class StepRec
     public bool IsPowerConst;
     public double DurSec = double.NaN;
     public double CapMah = double.NaN;          // 放电容量（mAh）
-    public double EnergyMah = double.NaN;       // 放电能量
+    public double EnergyMwh = double.NaN;       // 放电能量
     public double TempC = double.NaN;           // 对应温度列
 }
 
@@ -142,7 +142,7 @@ public sealed class Model
             rec.Type = statis.Str(r, cType);
             rec.DurSec = statis.Sec(r, cDur);
             rec.CapMah = cCap >= 0 ? statis.Num(r, cCap) : double.NaN;
-            rec.EnergyMah = cEnergy >= 0 ? statis.Num(r, cEnergy) : double.NaN;
+            rec.EnergyMwh = cEnergy >= 0 ? statis.Num(r, cEnergy) : double.NaN;
             rec.TempC = cTemp >= 0 ? statis.Num(r, cTemp) : double.NaN;
             Classify(rec);
             if (!double.IsNaN(rec.StepNo)) m.Steps.Add(rec);
@@ -252,49 +252,49 @@ public sealed class Model
     static void FillFormatC(Model m, List<Sheet> sheets)
     {
         m.Format = "unit";
-        var unit = Book.Find(sheets, "step");
-        if (unit == null) throw new InvalidOperationException("缺少 step 表");
+        var step = Book.Find(sheets, "step");
+        if (step == null) throw new InvalidOperationException("缺少 step 表");
 
-        var cc = unit.ColExact("循环号");
-        var cst = unit.ColExact("工步号");
-        var ct = unit.ColExact("工步类型");
-        var cd = unit.Col("工步时间");
-        var cq = unit.Col("放电容量");
-        var cenr = unit.Col("放电能量");
-        var ctemp = TempColumn(unit);
-        var qf = UnitFactor(unit, cq, "mAh");
-        var ef = UnitFactor(unit, cenr, "mWh");
+        var cc = step.ColExact("循环号");
+        var cst = step.ColExact("工步号");
+        var ct = step.ColExact("工步类型");
+        var cd = step.Col("工步时间");
+        var cq = step.Col("放电容量");
+        var cenr = step.Col("放电能量");
+        var ctemp = TempColumn(step);
+        var qf = UnitFactor(step, cq, "mAh");
+        var ef = UnitFactor(step, cenr, "mWh");
 
-        for (var r = 1; r < unit.RowCount; r++)
+        for (var r = 1; r < step.RowCount; r++)
         {
             var rec = new StepRec();
-            rec.Cycle = (int)unit.Num(r, cc);
-            var sno = unit.Num(r, cst);
+            rec.Cycle = (int)step.Num(r, cc);
+            var sno = step.Num(r, cst);
             rec.StepNo = MakeKey(rec.Cycle, sno);
-            rec.Type = unit.Str(r, ct);
-            rec.DurSec = unit.Sec(r, cd);
-            rec.CapMah = cq >= 0 ? unit.Num(r, cq) * qf : double.NaN;
-            rec.EnergyMah = cenr >= 0 ? unit.Num(r, cenr) * ef : double.NaN;
-            rec.TempC = ctemp >= 0 ? unit.Num(r, ctemp) : double.NaN;
+            rec.Type = step.Str(r, ct);
+            rec.DurSec = step.Sec(r, cd);
+            rec.CapMah = cq >= 0 ? step.Num(r, cq) * qf : double.NaN;
+            rec.EnergyMwh = cenr >= 0 ? step.Num(r, cenr) * ef : double.NaN;
+            rec.TempC = ctemp >= 0 ? step.Num(r, ctemp) : double.NaN;
             Classify(rec);
             // The raw step number is tested, not StepNo, because MakeKey has already combined it
             // with the cycle.
             if (!double.IsNaN(sno)) m.Steps.Add(rec);
         }
 
-        var rec2 = Book.Find(sheets, "record");
-        if (rec2 != null)
+        var recordSheet = Book.Find(sheets, "record");
+        if (recordSheet != null)
         {
-            var s = rec2.ColExact("工步号");
-            var v = rec2.Col("电压");
-            var i = rec2.Col("电流");
-            var t = rec2.Col("时间");
-            var cyc = rec2.ColExact("循环号");
+            var s = recordSheet.ColExact("工步号");
+            var v = recordSheet.Col("电压");
+            var i = recordSheet.Col("电流");
+            var t = recordSheet.Col("时间");
+            var cyc = recordSheet.ColExact("循环号");
             if (s >= 0 && v >= 0 && i >= 0 && t >= 0 && cyc >= 0)
             {
-                var hdr = rec2.Head(i);
+                var hdr = recordSheet.Head(i);
                 var sc = hdr.IndexOf("mA", StringComparison.OrdinalIgnoreCase) >= 0 ? 0.001 : 1.0;
-                m.SetDetail(rec2, s, v, i, t, sc, cyc);
+                m.SetDetail(recordSheet, s, v, i, t, sc, cyc);
             }
         }
     }
@@ -327,7 +327,7 @@ public sealed class Model
             rec.Type = proc.Str(r, ct);
             rec.DurSec = proc.Sec(r, cd);
             rec.CapMah = cq >= 0 ? proc.Num(r, cq) * qf : double.NaN;
-            rec.EnergyMah = cenr >= 0 ? proc.Num(r, cenr) * ef : double.NaN;
+            rec.EnergyMwh = cenr >= 0 ? proc.Num(r, cenr) * ef : double.NaN;
             rec.TempC = ctemp >= 0 ? proc.Num(r, ctemp) : double.NaN;
             Classify(rec);
             if (!double.IsNaN(sno)) m.Steps.Add(rec);
@@ -373,7 +373,7 @@ public sealed class Model
             s.Type = step.Str(r, cType);
             s.DurSec = step.Sec(r, cDur);
             s.CapMah = cCap >= 0 ? step.Num(r, cCap) : double.NaN;
-            s.EnergyMah = cEnergy >= 0 ? step.Num(r, cEnergy) : double.NaN;
+            s.EnergyMwh = cEnergy >= 0 ? step.Num(r, cEnergy) : double.NaN;
             s.TempC = cTemp >= 0 ? step.Num(r, cTemp) : double.NaN;
             Classify(s);
             if (!double.IsNaN(s.StepNo)) m.Steps.Add(s);

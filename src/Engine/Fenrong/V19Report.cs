@@ -123,13 +123,13 @@ public static class V19Report
         var row = new V19Row { File = m.FileName, Channel = Channel(m.FileName) };
         var iso = Isolated(m);
         var groups = Groups(m);
-        bool cc = false;
+        bool constPower = false;
         if (iso.Count > 0)
         {
             // The kind comes from the first isolated step only; later steps of another type do not
             // change it.
-            cc = (iso[0].Type ?? "").IndexOf("恒功", StringComparison.Ordinal) >= 0;
-            row.Kind = cc ? "恒功率放电" : "恒流放电";
+            constPower = (iso[0].Type ?? "").IndexOf("恒功", StringComparison.Ordinal) >= 0;
+            row.Kind = constPower ? "恒功率放电" : "恒流放电";
         }
         foreach (var s in iso)
         {
@@ -137,7 +137,7 @@ public static class V19Report
             {
                 s != null && !double.IsNaN(s.DurSec) ? s.DurSec / 60.0 : double.NaN,
                 s == null ? double.NaN : s.CapMah,
-                s == null ? double.NaN : s.EnergyMah,
+                s == null ? double.NaN : s.EnergyMwh,
                 s == null ? double.NaN : s.TempC
             });
         }
