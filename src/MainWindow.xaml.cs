@@ -56,7 +56,7 @@ public partial class MainWindow : Window
 
     private readonly Dictionary<Button, UserControl> _pages = new();
     private readonly Dictionary<Button, Border> _bars = new();
-    private readonly UpdateService _updateService = new UpdateService("bbu", "2.2.1.5");
+    private readonly UpdateService _updateService = new UpdateService(UpdateModuleSlug, UpdateCurrentVersion);
     private readonly Dictionary<string, string> _state = new();
 
     [DllImport("user32.dll", EntryPoint = "SendMessage")]
@@ -281,7 +281,7 @@ public partial class MainWindow : Window
                     UpdateCard.Visibility = Visibility.Visible;
                     UpdateVersionText.Text = "已是最新版";
                     UpdateNotesText.Text = string.Empty;
-                    UpdateStatusText.Text = "当前版本 2.2.1.5";
+                    UpdateStatusText.Text = "当前版本 " + UpdateCurrentVersion;
                     UpdateDownloadBtn.Visibility = Visibility.Collapsed;
                     UpdateIgnoreBtn.Visibility = Visibility.Collapsed;
                     UpdateExitBtn.Visibility = Visibility.Collapsed;

@@ -48,7 +48,8 @@ namespace CellTool.Controls
             // The source and output folders are both the chosen folder. The callback runs on a
             // worker thread, so it is marshalled through PushLive.
             Task.Run(() => Engine.Batch.RunFolder(folder, folder, chunk,
-                    10.0, 1.0, 0.01, 0.01, 20.0, 100,
+                    Engine.Analysis.DefAmplitude, Engine.Analysis.DefAnchorThreshold, Engine.Analysis.DefAnchorRun,
+                    Engine.Analysis.DefAnchorBackRows, Engine.Analysis.DefWindowSeconds, Engine.Analysis.DefPadRows,
                     (msg) => PushLive(msg)))
                 .ContinueWith(t =>
                 {

@@ -13,8 +13,8 @@ namespace CellTool.Controls
 {
     public partial class BbuExtractPage : UserControl
     {
-        private readonly List<CellTool.Engine.Bbu.BbuRow> _live = new();
-        private CellTool.Engine.Bbu.BbuOptions _opt = new CellTool.Engine.Bbu.BbuOptions();
+        private readonly List<BbuRow> _live = new();
+        private BbuOptions _opt = new BbuOptions();
         private CancellationTokenSource? _cts;
         /// <summary>
         /// The page counts as running from Start until its continuation clears _cts, including the
@@ -48,7 +48,7 @@ namespace CellTool.Controls
 
             // Fresh options, an empty table and cleared rows per run keep the rows of one run from
             // mixing with the next.
-            _opt = new CellTool.Engine.Bbu.BbuOptions();
+            _opt = new BbuOptions();
             LogBox.Clear(); DataGrid1.ItemsSource = null; _live.Clear();
             var cts = new CancellationTokenSource(); _cts = cts;
             RunBtn.Content = "停止";
@@ -73,7 +73,7 @@ namespace CellTool.Controls
 
         private void FillTable()
         {
-            var data = CellTool.Engine.Bbu.BbuTable.Build(_live, _opt);
+            var data = BbuTable.Build(_live, _opt);
             // DataGrid 要求列名唯一 → 表头重名时追加「#序号」。
             DataView? existing = DataGrid1.ItemsSource as DataView;
             // The table is rebuilt when the column count changes, for example when a later row

@@ -142,7 +142,6 @@ namespace CellTool.Engine
                 if (volList[i] < minVal) { minVal = volList[i]; minInd = i; }
 
             // ---------- 3 回落:电流降至锚点以下,且其后 ar 秒内电流不超过 锚点+容差 ----------
-            double runWindow = ar;
             int attempt = startIdx;
             if (attempt > n - 1) attempt = n - 1;
             int anchorIdx = -1;
@@ -153,7 +152,7 @@ namespace CellTool.Engine
             {
                 if (curList[k] >= at) continue;
                 bool hold = true;
-                double tEnd = timeAt(k) + runWindow;
+                double tEnd = timeAt(k) + ar;
                 for (int j = k + 1; j < n; j++)
                 {
                     // Rows are assumed to be in time order. Once a row is past the window, later
