@@ -107,8 +107,8 @@ internal sealed partial class TableInteraction
             FindAncestor<DataGridRow>(cell) is not { } row) return;
         var item = _grid.ItemContainerGenerator.ItemFromContainer(row);
         if (item == DependencyProperty.UnsetValue || item == null) return;
-        int row0 = _grid.Items.IndexOf(item);
-        if (row0 < 0)
+        int rowIndex = _grid.Items.IndexOf(item);
+        if (rowIndex < 0)
             return;
 
         var modifiers = Keyboard.Modifiers;
@@ -121,7 +121,7 @@ internal sealed partial class TableInteraction
             if (anchorItem != null && anchorColumn != null)
             {
                 ApplyRectangle(anchorRow, ColumnPosition(anchorColumn),
-                               row0, ColumnPosition(cell.Column));
+                               rowIndex, ColumnPosition(cell.Column));
                 // Marking the event handled keeps the grid from applying its own shift-range over
                 // the rectangle just built.
                 e.Handled = true;

@@ -31,13 +31,13 @@ namespace CellTool.Engine
 
         // 输出格式器:按 10 位小数输出后去掉尾零,
         // 零值输出 "0",NaN 输出 "NaN"
-        private static string Fmt(double ns)
+        private static string Fmt(double value)
         {
-            if (double.IsNaN(ns)) return "NaN";
+            if (double.IsNaN(value)) return "NaN";
             // Fixed 10 decimals then trimmed, so 1.25 gives "1.2500000000" and then "1.25", and
             // 3.0 gives "3". A tiny negative such as -1e-11 becomes "-0.0000000000", trims to "-0",
             // and is mapped to "0" on the next line.
-            var s = ns.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
+            var s = value.ToString("F10", CultureInfo.InvariantCulture).TrimEnd('0').TrimEnd('.');
             return s.Length == 0 || s == "-0" ? "0" : s;
         }
 

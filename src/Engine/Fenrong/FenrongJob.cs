@@ -73,14 +73,14 @@ public static class FenrongJob
         }
         folders.Sort(StringComparer.OrdinalIgnoreCase);
 
-        var fn = 0;
+        var folderNo = 0;
         var done = 0;
         foreach (var dir in folders)
         {
             if (token.IsCancellationRequested) break;
             var group = byFolder[dir];
-            fn++;
-            live?.Invoke($"[{fn}/{folders.Count}] {dir}");
+            folderNo++;
+            live?.Invoke($"[{folderNo}/{folders.Count}] {dir}");
             var rows = new List<V19Row>();
             var k = 0;
             foreach (var file in group)
